@@ -491,7 +491,7 @@ public sealed class Plugin : BaseUnityPlugin
         NetworkClient.UnregisterHandler<HostSettings>();
         NetworkClient.UnregisterHandler<ProductMotion>();
         NetworkServer.UnregisterHandler<SweepRequest>();
-        harmony?.UnpatchSelf();
+        harmony?.UnpatchAll(harmony.Id);
         if (Instance == this) Instance = null;
     }
 }
