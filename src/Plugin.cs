@@ -45,6 +45,8 @@ public sealed class Plugin : BaseUnityPlugin
     uint sequence;
     int probes;
     float nextProbe, nextMotion, localCooldown;
+    float nextVehicleCheck;
+    Vector3 lastVehiclePosition;
     bool wasServer, wasClient, processingTrash;
     internal int AcceptedRequests, RecoveredProducts, RejectedRequests, FailedRecoveries;
     /// <summary>
@@ -182,6 +184,7 @@ public sealed class Plugin : BaseUnityPlugin
             }
         }
         ReadBroomInput();
+        ReadVehicleContact();
     }
 
     void ReadBroomInput()
@@ -202,6 +205,33 @@ public sealed class Plugin : BaseUnityPlugin
         Request(product.netId, collect ? SweepAction.Collect : SweepAction.Throw, 0);
         // The local cooldown only avoids spamming; the host enforces its own through RequestGate.
         localCooldown = Time.unscaledTime + host.Cooldown;
+    }
+
+    void ReadVehicleContact()
+    {
+        // One check every 0.15 seconds, the host's gate floor for vehicle requests, so none is refused
+        // for timing.
+        if (!SynchronizedHost || !host.Vehicle || !NetworkClient.ready || Time.unscaledTime < nextVehicleCheck) return;
+        nextVehicleCheck = Time.unscaledTime + 0.15f;
+        foreach (var vehicle in FindObjectsOfType<NetworkBehaviour>())
+        {
+            // Only the transporter this client drives, and only while it moves.
+            if (!vehicle.isOwned || vehicle is not (MiniTransportBehaviour { hasDriver: true } or MiniTransportRework { hasDriver: true })) continue;
+            var position = vehicle.transform.position;
+            bool moved = (position - lastVehiclePosition).sqrMagnitude > 0f;
+            lastVehiclePosition = position;
+            if (!moved) return;
+            // The nearest product it touches is requested.
+            StolenProductSpawn? touched = null;
+            foreach (var collider in Physics.OverlapSphere(position, 1.5f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+            {
+                var product = collider.GetComponentInParent<StolenProductSpawn>();
+                if (product && (!touched || (product.transform.position - position).sqrMagnitude < (touched!.transform.position - position).sqrMagnitude))
+                    touched = product;
+            }
+            if (touched) Request(touched!.netId, SweepAction.Vehicle, vehicle.netId);
+            return;
+        }
     }
 
     internal void Request(uint target, SweepAction action, uint vehicle)

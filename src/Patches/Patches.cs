@@ -84,3 +84,22 @@ static class EmployeeRecoveryPatch
         if (__state) Plugin.Instance!.RecoveredProducts++;
     }
 }
+
+[HarmonyPatch(typeof(TrashSpawn), "UserCode_CmdClearTrash")]
+static class TrashRecoveryPatch
+{
+    /// <summary>
+    /// Each trash item is cleared once; a clear that ran queues the store's other trash when "Pick Up
+    /// All Trash At Once" is on.
+    /// </summary>
+    static bool Prefix(TrashSpawn __instance, out bool __state)
+    {
+        __state = Plugin.Instance!.ClaimTrash(__instance);
+        return __state;
+    }
+
+    static void Postfix(bool __state)
+    {
+        if (__state) Plugin.Instance!.QueueTrash();
+    }
+}
