@@ -55,7 +55,6 @@ public sealed class Store
         for (int i = 0; i < Trash.Length; i++) Trash[i] = Spawn<TrashSpawn>(new(-6 + i * 0.5f, 0, -6), nextId++);
     }
 
-    /// <summary>Still waiting or driving.</summary>
     public bool Busy => Time.unscaledTime < waitUntil || driveTo is not null;
 
     /// <summary>One frame: Mirror's messages, the transporter's drive, then the stand-in's frame step.</summary>
@@ -73,7 +72,6 @@ public sealed class Store
         Time.Step(1 / 60f);
     }
 
-    /// <summary>Takes one action; false for quit.</summary>
     public bool Run(string line)
     {
         var words = line.Split(' ');

@@ -18,12 +18,7 @@ internal static class MessageCodec
             writer.WriteUInt(request.Vehicle);
         };
         Reader<SweepRequest>.read = reader => new()
-        {
-            Sequence = reader.ReadUInt(),
-            Target = reader.ReadUInt(),
-            Action = (SweepAction)reader.ReadByte(),
-            Vehicle = reader.ReadUInt()
-        };
+            { Sequence = reader.ReadUInt(), Target = reader.ReadUInt(), Action = (SweepAction)reader.ReadByte(), Vehicle = reader.ReadUInt() };
         Writer<HostSettings>.write = (writer, settings) =>
         {
             writer.WriteByte(settings.Protocol);
@@ -36,13 +31,8 @@ internal static class MessageCodec
         };
         Reader<HostSettings>.read = reader => new()
         {
-            Protocol = reader.ReadByte(),
-            Enabled = reader.ReadBool(),
-            Radius = reader.ReadFloat(),
-            Limit = reader.ReadInt(),
-            Cooldown = reader.ReadFloat(),
-            Throw = reader.ReadBool(),
-            Vehicle = reader.ReadBool()
+            Protocol = reader.ReadByte(), Enabled = reader.ReadBool(), Radius = reader.ReadFloat(), Limit = reader.ReadInt(),
+            Cooldown = reader.ReadFloat(), Throw = reader.ReadBool(), Vehicle = reader.ReadBool()
         };
         Writer<ProductMotion>.write = (writer, motion) =>
         {

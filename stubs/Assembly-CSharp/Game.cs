@@ -19,7 +19,7 @@ public class StolenProductSpawn : NetworkBehaviour
     void Recover(string who)
     {
         Console.WriteLine($"{who} stolen product {netId}.");
-        NetworkServer.Destroy(gameObject);
+        Destroy(gameObject);
     }
 }
 
@@ -29,7 +29,7 @@ public class TrashSpawn : NetworkBehaviour
     public void UserCode_CmdClearTrash()
     {
         Console.WriteLine($"Cleared trash {netId}.");
-        NetworkServer.Destroy(gameObject);
+        Destroy(gameObject);
     }
 }
 

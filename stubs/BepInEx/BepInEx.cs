@@ -78,7 +78,6 @@ namespace BepInEx.Configuration
             this.value = value;
         }
 
-        /// <summary>Clamped to the acceptable range; a change raises the file's SettingChanged.</summary>
         public T Value
         {
             get => value;

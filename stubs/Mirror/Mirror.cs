@@ -1,7 +1,6 @@
-// Plain stand-in for Mirror, the game's networking. A message is sent as its id and what Writer<T>
-// packs, and read back by Reader<T> for the registered handler. Connections are loopback TCP with
-// length-prefixed frames, read on their own threads into a queue that NetworkLoop.Process empties
-// on the main thread. Host mode joins the server and a local client.
+// Plain stand-in for Mirror, the game's networking: a message is its id and what Writer<T> packs, read
+// back by Reader<T>; loopback TCP frames are read on threads into a queue that NetworkLoop.Process
+// empties on the main thread; host mode joins the server and a local client.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -28,7 +27,6 @@ public sealed class NetworkWriter() : BinaryWriter(new MemoryStream())
     public void WriteInt(int value) => Write(value);
     public void WriteUInt(uint value) => Write(value);
     public void WriteFloat(float value) => Write(value);
-    public void WriteDouble(double value) => Write(value);
     public void WriteVector3(Vector3 value) { Write(value.x); Write(value.y); Write(value.z); }
     public void WriteQuaternion(Quaternion value) { Write(value.x); Write(value.y); Write(value.z); Write(value.w); }
 }
@@ -63,11 +61,6 @@ public struct NetworkPongMessage(double localTime) : NetworkMessage
     public double localTime = localTime;
 }
 
-public struct ObjectDestroyMessage(uint netId) : NetworkMessage
-{
-    public uint netId = netId;
-}
-
 public static class MessagePacking
 {
     static MessagePacking()
@@ -76,8 +69,6 @@ public static class MessagePacking
         Reader<NetworkPingMessage>.read = reader => new(reader.ReadDouble(), reader.ReadDouble());
         Writer<NetworkPongMessage>.write = (writer, message) => writer.Write(message.localTime);
         Reader<NetworkPongMessage>.read = reader => new(reader.ReadDouble());
-        Writer<ObjectDestroyMessage>.write = (writer, message) => writer.Write(message.netId);
-        Reader<ObjectDestroyMessage>.read = reader => new(reader.ReadUInt32());
     }
 
     /// <summary>A hash of the type's full name, the same in every process.</summary>
@@ -101,7 +92,6 @@ public static class NetworkLoop
 {
     internal static readonly ConcurrentQueue<Action> received = new();
 
-    /// <summary>Handles, on the calling (main) thread, all that arrived since the last call.</summary>
     public static void Process()
     {
         while (received.TryDequeue(out var action)) action();
@@ -189,9 +179,7 @@ public static class NetworkServer
     internal static void Handle(NetworkConnectionToClient connection, byte[] payload)
     {
         var reader = new NetworkReader(payload);
-        if (connections.TryGetValue(connection.connectionId, out var live) && live == connection
-            && handlers.TryGetValue(reader.ReadUInt16(), out var handler))
-            handler(connection, reader);
+        if (active && handlers.TryGetValue(reader.ReadUInt16(), out var handler)) handler(connection, reader);
     }
 
     /// <summary>Registers an object whose netId is set; a host's own client spawns it too.</summary>
@@ -202,15 +190,6 @@ public static class NetworkServer
         identity.connectionToClient = ownerConnection!;
         ownerConnection?.owned.Add(identity);
         if (NetworkClient.active) NetworkClient.Spawn(identity);
-    }
-
-    public static void Destroy(GameObject gameObject)
-    {
-        var netId = gameObject.GetComponent<NetworkIdentity>().netId;
-        spawned.Remove(netId);
-        foreach (var connection in connections.Values)
-            if (connection.stream is not null) connection.Send(new ObjectDestroyMessage(netId));
-        UnityEngine.Object.Destroy(gameObject);
     }
 
     public static void Shutdown()
@@ -240,7 +219,6 @@ public static class NetworkClient
         NetworkLoop.Read(connection, Handle, () => { if (stream == connection) Disconnect(); });
     }
 
-    /// <summary>The host's own client, joined to the server through its local connection.</summary>
     public static void ConnectHost()
     {
         NetworkServer.AddLocalConnection();
@@ -255,15 +233,7 @@ public static class NetworkClient
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    static void RegisterMessageHandlers()
-    {
-        RegisterHandler<NetworkPongMessage>(NetworkTime.OnClientPong, false);
-        RegisterHandler<ObjectDestroyMessage>(message =>
-        {
-            if (spawned.TryGetValue(message.netId, out var identity)) UnityEngine.Object.Destroy(identity.gameObject);
-            spawned.Remove(message.netId);
-        }, false);
-    }
+    static void RegisterMessageHandlers() => RegisterHandler<NetworkPongMessage>(NetworkTime.OnClientPong, false);
 
     public static void RegisterHandler<T>(Action<T> handler, bool requireAuthentication = true) where T : struct, NetworkMessage =>
         handlers[MessagePacking.Id<T>()] = reader => handler(Reader<T>.read!(reader));
@@ -283,7 +253,6 @@ public static class NetworkClient
         if (active && handlers.TryGetValue(reader.ReadUInt16(), out var handler)) handler(reader);
     }
 
-    /// <summary>The client's side of a spawn: the object is known by its netId and starts.</summary>
     public static void Spawn(NetworkIdentity identity)
     {
         spawned[identity.netId] = identity;
@@ -314,7 +283,6 @@ public class NetworkBehaviour : MonoBehaviour
 
 public static class NetworkTime
 {
-    /// <summary>The last round trip measured by a pong, in seconds.</summary>
     public static double rtt;
 
     [MethodImpl(MethodImplOptions.NoInlining)]

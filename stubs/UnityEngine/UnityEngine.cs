@@ -42,7 +42,6 @@ public sealed class GameObject : Object
 
     public Transform transform { get; }
 
-    /// <summary>Adds the component and calls its Awake, as Unity does.</summary>
     public T AddComponent<T>() where T : Component, new()
     {
         var component = new T { gameObject = this };
@@ -51,7 +50,7 @@ public sealed class GameObject : Object
         return component;
     }
 
-    public T GetComponent<T>() => components.OfType<T>().FirstOrDefault(found => found is Object live && live)!;
+    public T GetComponent<T>() => components.OfType<T>().FirstOrDefault()!;
 }
 
 public class Component : Object
@@ -97,7 +96,6 @@ public sealed class Rigidbody : Component
 
 public enum ForceMode { Impulse = 1 }
 
-/// <summary>A sphere around its object's position.</summary>
 public sealed class Collider : Component
 {
     public float radius = 0.25f;
@@ -156,7 +154,6 @@ public static class Input
     static readonly HashSet<KeyCode> pressed = [];
     public static bool GetKeyDown(KeyCode key) => pressed.Contains(key);
     public static bool GetMouseButtonDown(int button) => pressed.Contains(KeyCode.Mouse0 + button);
-    /// <summary>Holds the key down for the next frame.</summary>
     public static void Press(KeyCode key) => pressed.Add(key);
     internal static void Release() => pressed.Clear();
 }
