@@ -7,7 +7,7 @@ namespace SweepersHeaven.Tests;
 public class RuleTests
 {
     [Fact]
-    public void GateRefusesReplaysStaleSequencesAndRequestsInsideTheCooldown()
+    public void GateRefusesReplaysStaleSequencesAndRequestsInsideTheCooldownAndTakesWrapAround()
     {
         var gate = new RequestGate();
         Assert.True(gate.Accept(5, 10, 1));
@@ -19,15 +19,10 @@ public class RuleTests
         Assert.False(gate.Accept(8, 11.1, 0)); // the 0.15 s floor
         Assert.True(gate.Accept(9, 11.2, 0));
         Assert.False(gate.Accept(10, double.NaN, 0));
-    }
-
-    [Fact]
-    public void GateTakesASequenceThatWrapsPastUIntMaxValueAsNewer()
-    {
-        var gate = new RequestGate();
-        Assert.True(gate.Accept(uint.MaxValue, 0, 0));
-        Assert.True(gate.Accept(0, 1, 0));
-        Assert.False(gate.Accept(uint.MaxValue, 2, 0));
+        var wrapping = new RequestGate();
+        Assert.True(wrapping.Accept(uint.MaxValue, 0, 0));
+        Assert.True(wrapping.Accept(0, 1, 0)); // past uint.MaxValue
+        Assert.False(wrapping.Accept(uint.MaxValue, 2, 0));
     }
 
     [Fact]
