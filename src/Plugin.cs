@@ -290,10 +290,10 @@ public sealed class Plugin : BaseUnityPlugin
         if (vehicleAction)
         {
             if (!vehiclePickup.Value || !NetworkServer.spawned.TryGetValue(request.Vehicle, out var vehicleIdentity)) return;
-            var classic = vehicleIdentity.TryGetComponent<MiniTransportBehaviour>(out var one);
-            var modern = vehicleIdentity.TryGetComponent<MiniTransportRework>(out var two);
+            var classic = vehicleIdentity.TryGetComponent<MiniTransportBehaviour>(out var classicVehicle);
+            var modern = vehicleIdentity.TryGetComponent<MiniTransportRework>(out var modernVehicle);
             // The vehicle must have a driver and belong to the requesting connection.
-            if (!((classic && one.hasDriver) || (modern && two.hasDriver)) || vehicleIdentity.connectionToClient != connection) return;
+            if (!((classic && classicVehicle.hasDriver) || (modern && modernVehicle.hasDriver)) || vehicleIdentity.connectionToClient != connection) return;
             origin = vehicleIdentity.transform;
             // 16 is 4 squared: the transporter must be within 4 units of the product.
             if ((origin.position - clicked.transform.position).sqrMagnitude > 16f) return;
