@@ -366,8 +366,7 @@ public sealed class Plugin : BaseUnityPlugin
         if (!NetworkServer.active) return false;
         // Only the first claim of a netId succeeds, so the game's recovery runs once per product
         // regardless of caller.
-        if (!productsRecovered.Claim(product.netId)) { return false; }
-        return true;
+        return productsRecovered.Claim(product.netId);
     }
 
     internal bool ClaimTrash(TrashSpawn trash) =>
